@@ -67,7 +67,7 @@ namespace CalroZo
                 Settings m = Settings.Machine();
                 m.C.Set("elevated", hs.FromId + "|" + DateTime.UtcNow.Ticks);
                 m.C.Save();
-                string exe = System.Reflection.Assembly.GetEntryAssembly().Location;
+                string exe = typeof(App).Assembly.Location;
                 using (Process p = Process.Start(new ProcessStartInfo("sc.exe", "create CalroZo binPath= \"\\\"" + exe + "\\\" --service\" start= demand") { CreateNoWindow = true, UseShellExecute = false }))
                     p.WaitForExit();
                 using (var sc = new ServiceController("CalroZo"))

@@ -428,7 +428,7 @@ namespace CalroZo
             {
                 using (var k = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(RunKey))
                 {
-                    if (on) k.SetValue("CalroZo", "\"" + System.Reflection.Assembly.GetEntryAssembly().Location + "\" --startup");
+                    if (on) k.SetValue("CalroZo", "\"" + typeof(Startup).Assembly.Location + "\" --startup");
                     else k.DeleteValue("CalroZo", false);
                 }
                 return true;

@@ -47,9 +47,10 @@ namespace CalroZo.Tests
         }
 
         // Lisans yalnız testin kendi çağrısıyla, istemcinin ileti işleyişinden verilir
-        public static RelayClient Client(Settings cfg, bool licensed)
+        public static RelayClient Client(Settings cfg, bool licensed, Action<RelayClient> beforeStart = null)
         {
             var r = new RelayClient(cfg);
+            if (beforeStart != null) beforeStart(r);
             r.Start();
             Assert.True(Wait(() => r.Id != null && r.LastError != null));
             if (licensed) r.Handle(Json.Obj("t", "license", "ok", true, "expiry", 0L));
@@ -86,6 +87,11 @@ namespace CalroZo.Tests
             T found = null;
             Assert.True(Wait(() => (found = Ui(() => { foreach (Form f in Application.OpenForms) if (f is T && f.Visible) return (T)f; return null; })) != null));
             return found;
+        }
+
+        public static void CloseAll()
+        {
+            Ui(() => { foreach (Form f in new List<Form>(System.Linq.Enumerable.Cast<Form>(Application.OpenForms))) f.Dispose(); });
         }
 
         public static IEnumerable<T> All<T>(Control root) where T : Control
