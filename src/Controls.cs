@@ -536,15 +536,13 @@ namespace CalroZo
         {
             Graphics g = e.Graphics;
             RectangleF r = Card(g, Hover);
-            DeviceBadge(g, r);
+            DeviceCard.DeviceBadge(g, new RectangleF(r.X + 16, r.Y + 12, 42, 42), IsOnline);
             float x = r.X + 72;
             Theme.TextIn(g, DevName ?? K.FormatId(DevId), Theme.S(10.5f), Theme.Text, new RectangleF(x, r.Y + 12, r.Width - 400, 22));
             string sub = (DevName != null ? K.FormatId(DevId) + "  ·  " : string.Empty) + (IsOnline ? "Çevrimiçi" : "Çevrimdışı");
             Theme.TextIn(g, sub, Theme.F(9f), IsOnline ? Theme.Online : Theme.Muted, new RectangleF(x, r.Y + 36, r.Width - 400, 20));
             if (HasPw) Icons.Draw(g, "key", new RectangleF(x + Theme.Measure(g, DevName ?? K.FormatId(DevId), Theme.S(10.5f)).Width + 6, r.Y + 15, 15, 15), Theme.Accent, 1.7f);
         }
-
-        void DeviceBadge(Graphics g, RectangleF r) { DeviceCard.DeviceBadge(g, new RectangleF(r.X + 16, r.Y + 12, 42, 42), IsOnline); }
     }
 
     public static class Menus

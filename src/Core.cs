@@ -32,7 +32,7 @@ namespace CalroZo
 
         public void Save()
         {
-            lock (D) File.WriteAllText(Path, Json.Write(D), Encoding.UTF8);
+            lock (D) File.WriteAllText(Path, Json.Write(D), new UTF8Encoding(false));
         }
 
         // Cihaz anahtarı bir kez rastgele üretilir ve saklanır
