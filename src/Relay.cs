@@ -66,7 +66,7 @@ namespace CalroZo
                         "os", OsName(), "ver", Version, "code", cfg.PendingActivation));
                     Dictionary<string, object> m;
                     while ((m = f.Receive()) != null) Handle(m);
-                    LastError = "Sunucu bağlantısı koptu.";
+                    throw new IOException("sunucu bağlantıyı kapattı");
                 }
                 catch (Exception e)
                 {
