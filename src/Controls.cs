@@ -252,8 +252,8 @@ namespace CalroZo
             Box.TextChanged += (s, e) => { hint.Visible = Box.Text.Length == 0; };
             Box.GotFocus += (s, e) => Invalidate();
             Box.LostFocus += (s, e) => Invalidate();
-            hint.Click += (s, e) => Box.Focus();
-            Click += (s, e) => Box.Focus();
+            hint.MouseDown += (s, e) => Box.Focus();
+            MouseDown += (s, e) => Box.Focus();
             Controls.Add(hint);
             Controls.Add(Box);
             hint.BringToFront();
