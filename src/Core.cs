@@ -40,9 +40,7 @@ namespace CalroZo
         {
             string k = Get("device_key", null);
             if (k != null && k.Length == 64) return k;
-            byte[] b = new byte[32];
-            using (var rng = RandomNumberGenerator.Create()) rng.GetBytes(b);
-            k = Crypto.Hex(b);
+            k = Crypto.Random(32);
             Set("device_key", k);
             Save();
             return k;

@@ -14,7 +14,7 @@ namespace RelayStub
 {
     public class RelayServer
     {
-        class Dev { public string Key, Id, Name, Firm; public FrameStream Conn; public string Local; }
+        class Dev { public string Id, Name, Firm; public FrameStream Conn; public string Local; }
         class Pair { public string A, B; public TcpClient Ca, Cb; }
 
         readonly TcpListener listener;
@@ -117,7 +117,7 @@ namespace RelayStub
                     {
                         string id;
                         do id = rnd.Next(100000000, 1000000000).ToString(); while (byId.ContainsKey(id));
-                        byKey[key] = byId[id] = d = new Dev { Key = key, Id = id };
+                        byKey[key] = byId[id] = d = new Dev { Id = id };
                     }
                     d.Name = Json.Str(m, "name", string.Empty);
                     d.Firm = Json.Str(m, "firm", string.Empty);
@@ -182,8 +182,11 @@ namespace RelayStub
                     break;
                 case "logo":
                     foreach (var fi in firms)
-                        if (Hash(LogoBytes(fi)) == Json.Str(m, "hash", null))
-                            fs.Send(Json.Obj("t", "logo", "hash", Hash(LogoBytes(fi)), "data", Convert.ToBase64String(LogoBytes(fi))));
+                    {
+                        byte[] logo = LogoBytes(fi);
+                        if (Hash(logo) == Json.Str(m, "hash", null))
+                            fs.Send(Json.Obj("t", "logo", "hash", Hash(logo), "data", Convert.ToBase64String(logo)));
+                    }
                     break;
             }
             return null;
