@@ -132,6 +132,7 @@ namespace CalroZo
                 g.SetClip(p, CombineMode.Intersect);
                 Decor(g, r);
                 g.Clip = keep;
+                keep.Dispose();
             }
         }
     }

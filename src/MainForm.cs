@@ -932,7 +932,8 @@ namespace CalroZo
                         try
                         {
                             using (var ms = new MemoryStream(File.ReadAllBytes(path)))
-                                nav.FirmLogo = new Bitmap(Image.FromStream(ms));
+                            using (Image img = Image.FromStream(ms))
+                                nav.FirmLogo = new Bitmap(img);
                         }
                         catch (Exception e)
                         {
@@ -1156,6 +1157,8 @@ namespace CalroZo
                 catch (Exception e)
                 {
                     Log.E("", e);
+                    if (client != null)
+                        client.Close();
                     try
                     {
                         BeginInvoke(new Action(() => Toast("Uzak bilgisayarla bağlantı açılamadı. " + Friendly.Net(e), "warn")));
@@ -1181,14 +1184,16 @@ namespace CalroZo
                     Log.W("yeniden bağlanma: " + Json.Str(res, "reason", null));
                 return null;
             }
+            TcpClient client = null;
             try
             {
-                TcpClient client;
                 return Net.JoinSession(Json.Str(res, "sid", null), Json.Str(res, "token", null), out client);
             }
             catch (Exception e)
             {
                 Log.E("", e);
+                if (client != null)
+                    client.Close();
                 return null;
             }
         }

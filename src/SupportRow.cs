@@ -54,6 +54,7 @@ namespace CalroZo
                 g.Clip = keep;
                 Theme.Pill(g, x + mid + 12, card.Y + 16, label, fg, bg, true, 24);
                 g.Clip = saved;
+                saved.Dispose();
             }
         }
     }
@@ -65,6 +66,7 @@ namespace CalroZo
         readonly CardPanel firmCard;
         readonly Btn copyFirm;
         readonly Panel listHost;
+        readonly ToolTip tip = new ToolTip();
 
         public SupportPage(RelayClient relay)
         {
@@ -106,6 +108,7 @@ namespace CalroZo
             firmCard.Invalidate();
 
             listHost.SuspendLayout();
+            tip.RemoveAll();
             foreach (Control c in listHost.Controls.Cast<Control>().ToArray()) c.Dispose();
             listHost.Controls.Clear();
 
@@ -131,7 +134,7 @@ namespace CalroZo
                 var close = new Btn(string.Empty, BtnKind.Ghost, "close") { Size = new Size(40, 40) };
                 close.Click += (s, e) => { if (Confirm.Ask(FindForm(), "Talebi kapat", "Bu destek talebi tüm uygulamalarınızdan kaldırılacak. Devam edilsin mi?", "Kapat", true)) relay.SupportClose(cur.Rid); };
                 close.Location = new Point((take.Visible ? take.Left : go.Left) - 6 - close.Width, 30);
-                new ToolTip().SetToolTip(close, "Talebi kapat");
+                tip.SetToolTip(close, "Talebi kapat");
                 row.Controls.Add(go); row.Controls.Add(take); row.Controls.Add(close);
                 listHost.Controls.Add(row);
                 y += 108;

@@ -221,6 +221,11 @@ namespace CalroZo.Tests
             H.Later(() => H.Find<Btn>(row(), b => b.Text == "Bağlan").PerformClick());
             Assert.True(H.Wait(() => r.SupportItems().Exists(x => x.User == "Mehmet" && x.State == "session")));
             Page(f, 4);
+            // Yeniden çizilen listenin eski düğmeleri bellekte kalmamalı
+            var gone = new System.Collections.Generic.List<WeakReference>();
+            for (int i = 0; i < 10; i++) { gone.Add(H.Ui(() => new WeakReference(H.Find<Btn>(row(), b => b.Icon == "close")))); Page(f, 4); }
+            GC.Collect();
+            Assert.True(gone.Count(w => w.IsAlive) < 5);
             H.Later(() => H.Find<Btn>(row(), b => b.Icon == "close").PerformClick());
             Accept(Titled("Talebi kapat"));
             Assert.True(H.Wait(() => row() == null));
