@@ -175,14 +175,14 @@ namespace CalroZo
                     FirmName = Json.Str(m, "name", null);
                     FirmActiveCode = Json.Str(m, "code", null);
                     FirmLogoHash = Json.Str(m, "logo", null);
-                    string path = string.IsNullOrEmpty(FirmLogoHash) ? null : Path.Combine(Paths.UserDir, "logo_" + FirmLogoHash + ".img");
+                    string path = string.IsNullOrEmpty(FirmLogoHash) ? null : LogoFile(FirmLogoHash);
                     LogoPath = path != null && File.Exists(path) ? path : null;
                     if (path != null && LogoPath == null) Send("t", "logo", "hash", FirmLogoHash);
                     Raise(FirmChanged);
                     break;
                 case "logo":
                     if (Json.Str(m, "hash", null) != FirmLogoHash) break;
-                    string p = Path.Combine(Paths.UserDir, "logo_" + FirmLogoHash + ".img");
+                    string p = LogoFile(FirmLogoHash);
                     File.WriteAllBytes(p, Convert.FromBase64String(Json.Str(m, "data", string.Empty)));
                     LogoPath = p;
                     Raise(FirmChanged);
@@ -200,6 +200,9 @@ namespace CalroZo
             var sc = SupportChanged;
             if (sc != null) sc(kind, it);
         }
+
+        // Firma logosu özetine göre kullanıcı klasöründe saklanır
+        static string LogoFile(string hash) { return Path.Combine(Paths.UserDir, "logo_" + hash + ".img"); }
 
         static IEnumerable Items(Dictionary<string, object> m, string key)
         {
