@@ -494,7 +494,7 @@ namespace CalroZo
             DeviceBadge(g, new RectangleF(r.X + 18, r.Y + 18, 42, 42), IsOnline);
             for (int i = 0; i < 3; i++) using (var b = new SolidBrush(Theme.Muted)) g.FillEllipse(b, MenuRect.X + 9 + i * 6, MenuRect.Y + 14, 3.5f, 3.5f);
             Theme.TextIn(g, DevName, Theme.S(10.5f), Theme.Text, new RectangleF(r.X + 18, r.Y + 68, r.Width - 36, 22));
-            Theme.TextIn(g, K.FormatId(DevId), Theme.Mono(9.5f, FontStyle.Regular), Theme.Muted, new RectangleF(r.X + 18, r.Y + 90, r.Width - 60, 20));
+            Theme.TextIn(g, Ids.FormatId(DevId), Theme.Mono(9.5f, FontStyle.Regular), Theme.Muted, new RectangleF(r.X + 18, r.Y + 90, r.Width - 60, 20));
             if (HasPw) Icons.Draw(g, "key", new RectangleF(r.Right - 34, r.Y + 90, 16, 16), Theme.Accent, 1.7f);
         }
 
@@ -539,10 +539,10 @@ namespace CalroZo
             RectangleF r = Card(g, Hover);
             DeviceCard.DeviceBadge(g, new RectangleF(r.X + 16, r.Y + 12, 42, 42), IsOnline);
             float x = r.X + 72;
-            Theme.TextIn(g, DevName ?? K.FormatId(DevId), Theme.S(10.5f), Theme.Text, new RectangleF(x, r.Y + 12, r.Width - 400, 22));
-            string sub = (DevName != null ? K.FormatId(DevId) + "  ·  " : string.Empty) + (IsOnline ? "Çevrimiçi" : "Çevrimdışı");
+            Theme.TextIn(g, DevName ?? Ids.FormatId(DevId), Theme.S(10.5f), Theme.Text, new RectangleF(x, r.Y + 12, r.Width - 400, 22));
+            string sub = (DevName != null ? Ids.FormatId(DevId) + "  ·  " : string.Empty) + (IsOnline ? "Çevrimiçi" : "Çevrimdışı");
             Theme.TextIn(g, sub, Theme.F(9f), IsOnline ? Theme.Online : Theme.Muted, new RectangleF(x, r.Y + 36, r.Width - 400, 20));
-            if (HasPw) Icons.Draw(g, "key", new RectangleF(x + Theme.Measure(g, DevName ?? K.FormatId(DevId), Theme.S(10.5f)).Width + 6, r.Y + 15, 15, 15), Theme.Accent, 1.7f);
+            if (HasPw) Icons.Draw(g, "key", new RectangleF(x + Theme.Measure(g, DevName ?? Ids.FormatId(DevId), Theme.S(10.5f)).Width + 6, r.Y + 15, 15, 15), Theme.Accent, 1.7f);
         }
     }
 

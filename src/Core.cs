@@ -299,7 +299,7 @@ namespace CalroZo
         }
     }
 
-    public static class K
+    public static class Ids
     {
         public static string CleanId(string s)
         {
@@ -436,7 +436,7 @@ namespace CalroZo
     }
 
     // Windows çağrıları; Windows yoksa sessizce geçer
-    public static class N
+    public static class Native
     {
         [DllImport("user32.dll")] static extern IntPtr SetThreadDpiAwarenessContext(IntPtr ctx);
         [DllImport("user32.dll")] static extern bool FlashWindow(IntPtr hwnd, bool invert);

@@ -112,7 +112,7 @@ namespace CalroZo
             : base(editing ? "Cihazı düzenle" : "Cihaz ekle", "Cihazlarım'a eklenen bilgisayarlara tek tıkla bağlanırsınız.", "Kaydet", false)
         {
             id = AddField("Adres", "9 haneli adres", false);
-            id.Text = K.FormatId(devId);
+            id.Text = Ids.FormatId(devId);
             id.Box.ReadOnly = editing;
             name = AddField("Ad", "Örn. Muhasebe bilgisayarı", false);
             name.Text = devName ?? string.Empty;
@@ -122,8 +122,8 @@ namespace CalroZo
 
         protected override string Check()
         {
-            if (K.CleanId(id.Text).Length != 9) return "Geçerli bir 9 haneli adres girin.";
-            DevId = K.CleanId(id.Text);
+            if (Ids.CleanId(id.Text).Length != 9) return "Geçerli bir 9 haneli adres girin.";
+            DevId = Ids.CleanId(id.Text);
             DevName = name.Text.Trim();
             // null = kayıtlı şifreye dokunma, "" = sil
             Pw = forget != null && forget.Checked ? string.Empty : pw.Text.Length > 0 ? pw.Text : null;

@@ -260,7 +260,7 @@ namespace CalroZo
                 if (string.IsNullOrEmpty(relay.Id)) return;
                 try
                 {
-                    Clipboard.SetText(K.FormatId(relay.Id));
+                    Clipboard.SetText(Ids.FormatId(relay.Id));
                     Toast("Bağlantı adresi panoya kopyalandı.", "copy");
                 }
                 catch { }
@@ -286,7 +286,7 @@ namespace CalroZo
             };
             inpTarget.Box.TextChanged += (s, e) =>
             {
-                string digits = K.CleanId(inpTarget.Box.Text);
+                string digits = Ids.CleanId(inpTarget.Box.Text);
                 if (digits.Length > 9) digits = digits.Substring(0, 9);
                 string formatted = digits.Length > 6
                     ? digits.Substring(0, 3) + " " + digits.Substring(3, 3) + " " + digits.Substring(6)
@@ -342,7 +342,7 @@ namespace CalroZo
             float x = r.X + 30f;
             float y = r.Y + 28f;
             Theme.Text0(g, "BU BİLGİSAYARIN ADRESİ", Theme.S(8.5f), Color.FromArgb(215, Color.White), x, y);
-            string idText = string.IsNullOrEmpty(relay.Id) ? "— — —" : K.FormatId(relay.Id);
+            string idText = string.IsNullOrEmpty(relay.Id) ? "— — —" : Ids.FormatId(relay.Id);
             float idSize = r.Width < 420f ? 26f : 32f;
             Theme.Text0(g, idText, Theme.F(idSize, FontStyle.Bold), Color.White, x - 2f, y + 22f);
             string status;
@@ -506,7 +506,7 @@ namespace CalroZo
                 c.Dispose();
             devGrid.Controls.Clear();
             string q = (inpSearch.Text ?? string.Empty).Trim().ToLowerInvariant();
-            string qd = K.CleanId(q);
+            string qd = Ids.CleanId(q);
             List<Settings.SavedDevice> found = cfg.Devices().FindAll(d =>
                 q.Length == 0
                 || (d.Name ?? string.Empty).ToLowerInvariant().Contains(q)
@@ -544,7 +544,7 @@ namespace CalroZo
             bool online = IsOn(d.Id);
             DeviceCard card = new DeviceCard
             {
-                DevName = string.IsNullOrEmpty(d.Name) ? K.FormatId(d.Id) : d.Name,
+                DevName = string.IsNullOrEmpty(d.Name) ? Ids.FormatId(d.Id) : d.Name,
                 DevId = d.Id,
                 IsOnline = online,
                 HasPw = d.HasPw
@@ -557,7 +557,7 @@ namespace CalroZo
             {
                 try
                 {
-                    Clipboard.SetText(K.FormatId(d.Id));
+                    Clipboard.SetText(Ids.FormatId(d.Id));
                     Toast("Adres kopyalandı.", "copy");
                 }
                 catch { }
@@ -574,7 +574,7 @@ namespace CalroZo
             menu.Items.Add(new ToolStripSeparator());
             Menus.Add(menu, "Cihazlarımdan kaldır", "trash", () =>
             {
-                if (Confirm.Ask(this, "Cihazı kaldır", (string.IsNullOrEmpty(d.Name) ? K.FormatId(d.Id) : d.Name) + " Cihazlarım listesinden kaldırılsın mı?", "Kaldır", true))
+                if (Confirm.Ask(this, "Cihazı kaldır", (string.IsNullOrEmpty(d.Name) ? Ids.FormatId(d.Id) : d.Name) + " Cihazlarım listesinden kaldırılsın mı?", "Kaldır", true))
                 {
                     cfg.RemoveDevice(d.Id);
                     RefreshLists();
@@ -710,7 +710,7 @@ namespace CalroZo
                 Theme.DrawLogo(g, new RectangleF(r.X + 24f, r.Y + 22f, 52f, 52f));
                 Theme.DrawWordmark(g, r.X + 92f, r.Y + 26f, Theme.Text, 13f, Theme.Accent);
                 Theme.Text0(g, "Sürüm 1.4.5 · " + RelayClient.OsName(), Theme.F(9f, FontStyle.Regular), Theme.Muted, r.X + 93f, r.Y + 52f);
-                Theme.Text0(g, "Bilgisayar: " + cfg.DeviceName + "   ·   Adres: " + K.FormatId(relay.Id), Theme.F(9f, FontStyle.Regular), Theme.Text2, r.X + 24f, r.Y + 92f);
+                Theme.Text0(g, "Bilgisayar: " + cfg.DeviceName + "   ·   Adres: " + Ids.FormatId(relay.Id), Theme.F(9f, FontStyle.Regular), Theme.Text2, r.X + 24f, r.Y + 92f);
                 Theme.Text0(g, "© Örnek Yazılım · destek.ornekyazilim.example", Theme.F(8.5f, FontStyle.Regular), Theme.Subtle, r.X + 24f, r.Y + 114f);
             };
             foreach (CardPanel card in new CardPanel[] { cUa, cPref, cLic, cAbout })
@@ -1031,7 +1031,7 @@ namespace CalroZo
 
         public void ConnectTo(string id)
         {
-            id = K.CleanId(id);
+            id = Ids.CleanId(id);
             if (id.Length != 9) return;
             RestoreWindow();
             if (page != 0)
@@ -1040,7 +1040,7 @@ namespace CalroZo
             if (!relay.Online)
             {
                 pendingConnect = id;
-                Toast("Sunucuya bağlanılınca " + K.FormatId(id) + " adresine bağlanılacak.", "clock");
+                Toast("Sunucuya bağlanılınca " + Ids.FormatId(id) + " adresine bağlanılacak.", "clock");
                 return;
             }
             DoConnect();
@@ -1048,7 +1048,7 @@ namespace CalroZo
 
         private void DoConnect()
         {
-            string target = K.CleanId(inpTarget.Box.Text);
+            string target = Ids.CleanId(inpTarget.Box.Text);
             if (target.Length != 9)
             {
                 Toast("Geçerli bir 9 haneli adres girin.", "warn");
@@ -1136,9 +1136,9 @@ namespace CalroZo
                     BeginInvoke(new Action(() =>
                     {
                         Settings.SavedDevice dev = cfg.FindDevice(target);
-                        string title = dev != null && !string.IsNullOrEmpty(dev.Name) ? dev.Name + " · " + K.FormatId(target) : K.FormatId(target);
+                        string title = dev != null && !string.IsNullOrEmpty(dev.Name) ? dev.Name + " · " + Ids.FormatId(target) : Ids.FormatId(target);
                         RemoteForm form;
-                        IntPtr dpiCtx = N.EnterDpiAware();
+                        IntPtr dpiCtx = Native.EnterDpiAware();
                         try
                         {
                             form = new RemoteForm(vs, title);
@@ -1146,7 +1146,7 @@ namespace CalroZo
                         }
                         finally
                         {
-                            N.RestoreDpi(dpiCtx);
+                            Native.RestoreDpi(dpiCtx);
                         }
                         Interlocked.Increment(ref ActiveSessions);
                         form.FormClosed += (s2, e2) => Interlocked.Decrement(ref ActiveSessions);
@@ -1208,7 +1208,7 @@ namespace CalroZo
                 {
                     Settings.SavedDevice dev = cfg.FindDevice(target);
                     string name = dev != null && !string.IsNullOrEmpty(dev.Name) ? dev.Name
-                        : string.IsNullOrEmpty(hostName) ? K.FormatId(target) : hostName;
+                        : string.IsNullOrEmpty(hostName) ? Ids.FormatId(target) : hostName;
                     using (AskPasswordDialog dlg = new AskPasswordDialog(name, true))
                     {
                         if (dlg.ShowDialog(this) == DialogResult.OK)
@@ -1232,7 +1232,7 @@ namespace CalroZo
             Settings.SavedDevice dev = cfg.FindDevice(id);
             if (dev != null && !string.IsNullOrEmpty(dev.Name))
                 return dev.Name;
-            return string.IsNullOrEmpty(hostName) ? K.FormatId(id) : hostName;
+            return string.IsNullOrEmpty(hostName) ? Ids.FormatId(id) : hostName;
         }
 
         private void SetUnattended(bool remove)
@@ -1352,7 +1352,7 @@ namespace CalroZo
                     {
                         try
                         {
-                            BeginInvoke(new Action(() => new LeftMessageForm(fromName ?? K.FormatId(fromId), text).Show()));
+                            BeginInvoke(new Action(() => new LeftMessageForm(fromName ?? Ids.FormatId(fromId), text).Show()));
                         }
                         catch { }
                     };
@@ -1440,7 +1440,7 @@ namespace CalroZo
             {
                 if (dlg.ShowDialog(this) != DialogResult.OK)
                     return;
-                cfg.UpsertDevice(dlg.DevId, string.IsNullOrEmpty(dlg.DevName) ? K.FormatId(dlg.DevId) : dlg.DevName, dlg.Pw);
+                cfg.UpsertDevice(dlg.DevId, string.IsNullOrEmpty(dlg.DevName) ? Ids.FormatId(dlg.DevId) : dlg.DevName, dlg.Pw);
                 RefreshLists();
                 PollStatus();
                 Toast(dev == null ? "Cihaz Cihazlarım'a eklendi." : "Cihaz güncellendi.", "check");
@@ -1454,12 +1454,12 @@ namespace CalroZo
             int added = 0;
             foreach (Tuple<string, string, bool> item in list)
             {
-                string id = K.CleanId(item.Item1);
+                string id = Ids.CleanId(item.Item1);
                 if (id.Length != 9) continue;
                 if (id == relay.Id) continue;
                 if (cfg.FindDevice(id) == null)
                 {
-                    cfg.UpsertDevice(id, string.IsNullOrEmpty(item.Item2) ? K.FormatId(id) : item.Item2, null);
+                    cfg.UpsertDevice(id, string.IsNullOrEmpty(item.Item2) ? Ids.FormatId(id) : item.Item2, null);
                     added++;
                 }
                 lastOnline[id] = item.Item3;

@@ -55,7 +55,7 @@ namespace CalroZo
                 else
                 {
                     Func<string, bool, bool> ask = ConsentPrompt;
-                    string who = string.IsNullOrEmpty(fromName) ? K.FormatId(FromId) : fromName + " (" + K.FormatId(FromId) + ")";
+                    string who = string.IsNullOrEmpty(fromName) ? Ids.FormatId(FromId) : fromName + " (" + Ids.FormatId(FromId) + ")";
                     if (ask == null || !ask(who, ua))
                     {
                         fs.Send(Json.Obj("t", "deny", "reason", "consent"));
@@ -87,13 +87,13 @@ namespace CalroZo
                 case "mouse":
                     if (!control) break;
                     Cursor.Position = new Point((int)Json.Lng(m, "x", 0), (int)Json.Lng(m, "y", 0));
-                    if (m.ContainsKey("b")) N.Button((int)Json.Lng(m, "b", 0), Json.Bool(m, "down", false));
+                    if (m.ContainsKey("b")) Native.Button((int)Json.Lng(m, "b", 0), Json.Bool(m, "down", false));
                     break;
                 case "wheel":
-                    if (control) N.Wheel((int)Json.Lng(m, "d", 0));
+                    if (control) Native.Wheel((int)Json.Lng(m, "d", 0));
                     break;
                 case "key":
-                    if (control) N.Key((int)Json.Lng(m, "k", 0), Json.Bool(m, "down", false));
+                    if (control) Native.Key((int)Json.Lng(m, "k", 0), Json.Bool(m, "down", false));
                     break;
                 case "chat":
                     if (OnChat != null) OnChat(Json.Str(m, "text", string.Empty));

@@ -114,7 +114,7 @@ namespace CalroZo
             {
                 var d = it as Dictionary<string, object>;
                 if (d == null) continue;
-                string id = K.CleanId(Json.Str(d, "id", string.Empty));
+                string id = Ids.CleanId(Json.Str(d, "id", string.Empty));
                 if (id.Length != 9) continue;
                 r.Add(new SavedDevice { Id = id, Name = Json.Str(d, "name", string.Empty), Pw = Json.Str(d, "pw", string.Empty) });
             }
@@ -132,7 +132,7 @@ namespace CalroZo
 
         public SavedDevice FindDevice(string id)
         {
-            id = K.CleanId(id);
+            id = Ids.CleanId(id);
             foreach (SavedDevice d in Devices()) if (d.Id == id) return d;
             return null;
         }
@@ -140,7 +140,7 @@ namespace CalroZo
         // Yoksa eklenir, varsa SADECE verilen alan güncellenir (null = dokunma, "" = sil)
         public void UpsertDevice(string id, string name, string password)
         {
-            id = K.CleanId(id);
+            id = Ids.CleanId(id);
             if (id.Length != 9) return;
             List<SavedDevice> l = Devices();
             SavedDevice d = null;
@@ -153,7 +153,7 @@ namespace CalroZo
 
         public void RemoveDevice(string id)
         {
-            id = K.CleanId(id);
+            id = Ids.CleanId(id);
             List<SavedDevice> l = Devices();
             l.RemoveAll(x => x.Id == id);
             SaveDevices(l);
@@ -197,7 +197,7 @@ namespace CalroZo
 
         public void AddRecent(string id)
         {
-            id = K.CleanId(id);
+            id = Ids.CleanId(id);
             if (id.Length == 0) return;
             List<string> r = Recent();
             r.Remove(id);

@@ -39,7 +39,7 @@ namespace CalroZo
             float x = av.Right + 16, mid = card.Width - (x - card.X) - 340f;
             string who = string.IsNullOrEmpty(it.User) ? it.Name : it.User + " · " + it.Name;
             Theme.TextIn(g, who, Theme.S(10.8f), Theme.Text, new RectangleF(x, card.Y + 14, mid, 24));
-            Theme.TextIn(g, K.FormatId(it.Id) + "  ·  " + TimeText.Ago(it.Created) + (it.Online ? string.Empty : "  ·  çevrimdışı"),
+            Theme.TextIn(g, Ids.FormatId(it.Id) + "  ·  " + TimeText.Ago(it.Created) + (it.Online ? string.Empty : "  ·  çevrimdışı"),
                 Theme.F(8.8f), Theme.Muted, new RectangleF(x, card.Y + 38, mid, 20));
             Theme.TextIn(g, string.IsNullOrEmpty(it.Note) ? "Not bırakılmadı" : "“" + it.Note + "”",
                 Theme.F(9.4f), string.IsNullOrEmpty(it.Note) ? Theme.Subtle : Theme.Text2, new RectangleF(x, card.Y + 58, mid, 22));
@@ -206,7 +206,7 @@ namespace CalroZo
         protected override void OnShown(EventArgs e)
         {
             base.OnShown(e);
-            try { N.Flash(Handle); } catch { }    // görev çubuğunda yanıp söner
+            try { Native.Flash(Handle); } catch { }    // görev çubuğunda yanıp söner
         }
 
         protected override void OnPaint(PaintEventArgs e)
@@ -226,9 +226,9 @@ namespace CalroZo
             Theme.Text0(g, "YENİ DESTEK TALEBİ", Theme.S(8f), Theme.Accent, av.Right + 14, 24);
             string who = string.IsNullOrEmpty(item.User) ? item.Name : item.User + " · " + item.Name;
             Theme.TextIn(g, who, Theme.S(11f), Theme.Text, new RectangleF(av.Right + 14, 38, W - av.Right - 70, 24));
-            Theme.TextIn(g, string.IsNullOrEmpty(item.Note) ? K.FormatId(item.Id) : "“" + item.Note + "”",
+            Theme.TextIn(g, string.IsNullOrEmpty(item.Note) ? Ids.FormatId(item.Id) : "“" + item.Note + "”",
                 Theme.F(9.2f), Theme.Text2, new RectangleF(av.Right + 14, 62, W - av.Right - 30, 22));
-            Theme.TextIn(g, K.FormatId(item.Id) + " · " + TimeText.Ago(item.Created),
+            Theme.TextIn(g, Ids.FormatId(item.Id) + " · " + TimeText.Ago(item.Created),
                 Theme.F(8.4f), Theme.Muted, new RectangleF(20, 114, 140, 24));
 
             using (Pen pen = new Pen(Theme.LineStrong)) g.DrawRectangle(pen, 0, 0, W - 1, H - 1);

@@ -36,7 +36,7 @@ namespace CalroZo.Tests
             Assert.NotNull(H.Ui(() => H.Find<Txt>(f, t => t.Text == "Uzak bağlantı" && t.Visible)));
             Click(f, "Kopyala");
             Assert.True(H.Wait(() => Toast(f) == "Bağlantı adresi panoya kopyalandı."));
-            Assert.Equal(K.FormatId(r.Id), H.Ui(() => Clipboard.GetText()));
+            Assert.Equal(Ids.FormatId(r.Id), H.Ui(() => Clipboard.GetText()));
             Click(f, "Gözetimsiz erişim");
             Assert.True(H.Wait(() => H.Ui(() => H.Find<Txt>(f, t => t.Text == "Ayarlar") != null)));
             H.Ui(f.Close);

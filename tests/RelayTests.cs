@@ -19,7 +19,7 @@ namespace CalroZo.Tests
             r.LicenseProblem += x => problem = x;
             r.Start();
             Assert.True(H.Wait(() => problem == "lisans_gerekli"));
-            Assert.Equal(9, K.CleanId(r.Id).Length);
+            Assert.Equal(9, Ids.CleanId(r.Id).Length);
             Assert.False(r.Online);
             Assert.Equal(RelayClient.LicenseText("lisans_gerekli"), r.LastError);
             r.Activate("ABCD-1234");

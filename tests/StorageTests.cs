@@ -88,7 +88,7 @@ namespace CalroZo.Tests
             Assert.Equal("x", ((List<object>)d["l"])[0]);
             Assert.Null(d["z"]);
             Assert.Throws<System.FormatException>(() => Json.Parse("{\"a\":1} x"));
-            Assert.Equal("482 193 650", K.FormatId("4821-93650"));
+            Assert.Equal("482 193 650", Ids.FormatId("4821-93650"));
         }
     }
 }
