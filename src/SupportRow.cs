@@ -146,7 +146,7 @@ namespace CalroZo
 
     public class SupportNotice : ModernForm
     {
-        static readonly System.Collections.Generic.List<SupportNotice> open = new System.Collections.Generic.List<SupportNotice>();
+        static readonly List<SupportNotice> open = new List<SupportNotice>();
         readonly RelayClient.SupportItem item;
         const int W = 400, H = 164;
 
