@@ -79,11 +79,11 @@ namespace CalroZo
         public static string Write(object o)
         {
             var sb = new StringBuilder();
-            W(sb, o);
+            WriteValue(sb, o);
             return sb.ToString();
         }
 
-        static void W(StringBuilder sb, object o)
+        static void WriteValue(StringBuilder sb, object o)
         {
             if (o == null) sb.Append("null");
             else if (o is string) Quote(sb, (string)o);
@@ -98,7 +98,7 @@ namespace CalroZo
                     first = false;
                     Quote(sb, Convert.ToString(e.Key));
                     sb.Append(':');
-                    W(sb, e.Value);
+                    WriteValue(sb, e.Value);
                 }
                 sb.Append('}');
             }
@@ -110,7 +110,7 @@ namespace CalroZo
                 {
                     if (!first) sb.Append(',');
                     first = false;
-                    W(sb, x);
+                    WriteValue(sb, x);
                 }
                 sb.Append(']');
             }
@@ -133,33 +133,33 @@ namespace CalroZo
         public static object Parse(string s)
         {
             int i = 0;
-            object o = P(s, ref i);
-            Ws(s, ref i);
+            object o = ParseValue(s, ref i);
+            SkipSpace(s, ref i);
             if (i != s.Length) throw new FormatException("JSON sonunda fazlalık");
             return o;
         }
 
-        static void Ws(string s, ref int i) { while (i < s.Length && char.IsWhiteSpace(s[i])) i++; }
+        static void SkipSpace(string s, ref int i) { while (i < s.Length && char.IsWhiteSpace(s[i])) i++; }
 
-        static object P(string s, ref int i)
+        static object ParseValue(string s, ref int i)
         {
-            Ws(s, ref i);
+            SkipSpace(s, ref i);
             if (i >= s.Length) throw new FormatException("JSON eksik");
             char c = s[i];
             if (c == '{')
             {
                 var d = new Dictionary<string, object>();
                 i++;
-                Ws(s, ref i);
+                SkipSpace(s, ref i);
                 if (s[i] == '}') { i++; return d; }
                 while (true)
                 {
-                    Ws(s, ref i);
-                    string k = (string)P(s, ref i);
-                    Ws(s, ref i);
+                    SkipSpace(s, ref i);
+                    string k = (string)ParseValue(s, ref i);
+                    SkipSpace(s, ref i);
                     Expect(s, ref i, ':');
-                    d[k] = P(s, ref i);
-                    Ws(s, ref i);
+                    d[k] = ParseValue(s, ref i);
+                    SkipSpace(s, ref i);
                     if (s[i] == ',') { i++; continue; }
                     Expect(s, ref i, '}');
                     return d;
@@ -169,12 +169,12 @@ namespace CalroZo
             {
                 var l = new List<object>();
                 i++;
-                Ws(s, ref i);
+                SkipSpace(s, ref i);
                 if (s[i] == ']') { i++; return l; }
                 while (true)
                 {
-                    l.Add(P(s, ref i));
-                    Ws(s, ref i);
+                    l.Add(ParseValue(s, ref i));
+                    SkipSpace(s, ref i);
                     if (s[i] == ',') { i++; continue; }
                     Expect(s, ref i, ']');
                     return l;
@@ -339,14 +339,14 @@ namespace CalroZo
     public class FrameStream
     {
         readonly Stream s;
-        readonly object wl = new object();
+        readonly object writeLock = new object();
 
         public FrameStream(Stream s) { this.s = s; }
 
         public void Write(byte[] b)
         {
             byte[] h = { (byte)(b.Length >> 24), (byte)(b.Length >> 16), (byte)(b.Length >> 8), (byte)b.Length };
-            lock (wl) { s.Write(h, 0, 4); s.Write(b, 0, b.Length); s.Flush(); }
+            lock (writeLock) { s.Write(h, 0, 4); s.Write(b, 0, b.Length); s.Flush(); }
         }
 
         // Akış kapanınca null
