@@ -319,6 +319,21 @@ namespace CalroZo
         }
     }
 
+    // Sohbet kutusu: "kim: metin" satırları
+    public class ChatLog : TextBox
+    {
+        public ChatLog()
+        {
+            Multiline = true;
+            ReadOnly = true;
+            ScrollBars = ScrollBars.Vertical;
+            BorderStyle = BorderStyle.None;
+            BackColor = Theme.Card;
+        }
+
+        public void Append(string who, string t) { AppendText(who + ": " + t + Environment.NewLine); }
+    }
+
     public class Toggle : Surface
     {
         bool on;

@@ -210,7 +210,7 @@ namespace CalroZo
     public class SessionBar : ModernForm
     {
         readonly string name;
-        readonly TextBox log = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, BorderStyle = BorderStyle.None, BackColor = Theme.Card };
+        readonly ChatLog log = new ChatLog();
         readonly Field input = new Field { Placeholder = "Mesaj yazın" };
         public Action OnEnd;
         public Action<string> OnSend;
@@ -239,15 +239,13 @@ namespace CalroZo
             string t = input.Text.Trim();
             if (t.Length == 0) return;
             input.Text = string.Empty;
-            Append("Siz", t);
+            log.Append("Siz", t);
             if (OnSend != null) OnSend(t);
         }
 
-        void Append(string who, string t) { log.AppendText(who + ": " + t + Environment.NewLine); }
-
         public void AddIncoming(string text)
         {
-            Append(name, text);
+            log.Append(name, text);
             ShowBar();
         }
 

@@ -283,7 +283,7 @@ namespace CalroZo
         readonly ViewerSession vs;
         readonly Surface screen = new Surface { Dock = DockStyle.Fill, BackColor = Color.FromArgb(15, 23, 42) };
         readonly Panel chat = new Panel { Dock = DockStyle.Right, Width = 300, BackColor = Theme.Card, Visible = false };
-        readonly TextBox log = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, BorderStyle = BorderStyle.None, BackColor = Theme.Card };
+        readonly ChatLog log = new ChatLog();
         readonly Field input = new Field { Placeholder = "Mesaj yazın", Dock = DockStyle.Bottom, Height = 44 };
         readonly Txt status = new Txt("Bağlanıyor…", Theme.F(9.5f), Theme.Muted, false);
         Bitmap frame;
@@ -347,7 +347,7 @@ namespace CalroZo
                 frame = bmp;
                 screen.Invalidate();
             });
-            vs.Chat += t => Ui(() => { chat.Visible = true; Append(vs.HostName ?? "Karşı taraf", t); });
+            vs.Chat += t => Ui(() => { chat.Visible = true; log.Append(vs.HostName ?? "Karşı taraf", t); });
             vs.ElevateState += (st, r) => Ui(() => status.Text = st == "ok" ? "Yönetici izni verildi, bağlantı yenileniyor…"
                 : st == "denied" ? "Yönetici izni verilmedi." : "Yönetici hizmeti başlatılamadı.");
             vs.Ended += () => Ui(() => { if (!denied) ForceClose(); });
@@ -358,15 +358,13 @@ namespace CalroZo
             try { if (!IsDisposed) BeginInvoke(a); } catch { }
         }
 
-        void Append(string who, string t) { log.AppendText(who + ": " + t + Environment.NewLine); }
-
         void SendText(bool leave)
         {
             string t = input.Text.Trim();
             if (t.Length == 0) return;
             input.Text = string.Empty;
             if (leave) vs.LeaveMessage(t); else vs.SendChat(t);
-            Append(leave ? "Bırakılan mesaj" : "Siz", t);
+            log.Append(leave ? "Bırakılan mesaj" : "Siz", t);
         }
 
         // Görüntünün pencerede kapladığı alan (oran korunur)
